@@ -29,6 +29,8 @@ public class ZoneSystem : MonoBehaviour
 public static class World
 {
     public static Action<string> Output;
+    // Built once and kept, as the game's prefabs are assets.
+    private static readonly List<GameObject> s_prefabs = new List<GameObject>();
 
     public static void Print(string line) => Output?.Invoke(line);
 
@@ -57,15 +59,30 @@ public static class World
         new GameObject("Camera").AddComponent<GameCamera>();
         Ground("Land", new Vector3(0f, -5f, -485f), new Vector3(1000f, 10f, 1000f));
         Ground("SeaFloor", new Vector3(0f, -11f, 515f), new Vector3(1000f, 10f, 1000f));
+        if (s_prefabs.Count == 0)
+            BuildPrefabs();
+        ZNetScene.instance.m_prefabs.AddRange(s_prefabs);
+        Spawn("Player", new Vector3(0f, 0f, 0f));
+        Spawn("Tusker", new Vector3(0f, 0f, 9f));
+        Spawn("Brute", new Vector3(-7f, 0f, 8f));
+        Spawn("StoneWarden", new Vector3(9f, 0f, 10f));
+        Spawn("StormDrake", new Vector3(-12f, 0f, -2f));
+        Spawn("Serpent", new Vector3(10f, -1.5f, 28f));
+        Spawn("Perch", new Vector3(-3f, -1.8f, 20f));
+        Spawn("Gull", new Vector3(5f, 2.5f, 3f));
+        Spawn("Hare", new Vector3(-3f, 0f, -3f)).GetComponent<Character>().m_tamed = true;
+        Player.m_localPlayer.SetLookDir(Vector3.forward);
+        GameCamera.instance.Follow();
+    }
 
-        var prefabs = ZNetScene.instance.m_prefabs;
+    private static void BuildPrefabs()
+    {
         var player = Creature<Player>("Player", "$player", Character.Faction.Players, 100f, 0.4f, 1.8f);
         player.gameObject.AddComponent<PlayerController>();
         player.gameObject.AddComponent<ZSyncTransform>();
         player.m_jumpForce = 6f;
         var visual = Part(player.gameObject, "Visual", new Vector3(0f, 0.9f, 0f), new Vector3(0.8f, 1.8f, 0.8f));
         player.m_visual = visual;
-        prefabs.Add(player.gameObject);
 
         var bite = Item("TuskerBite", "$item_bite");
         var tusker = Creature<Humanoid>("Tusker", "$enemy_tusker", Character.Faction.Animals, 20f, 0.6f, 1.2f);
@@ -131,22 +148,10 @@ public static class World
         bird.gameObject.AddComponent<ZSyncAnimation>();
         bird.m_landedModel = Part(bird.gameObject, "Landed", Vector3.zero, new Vector3(0.3f, 0.3f, 0.3f));
         bird.m_flyingModel = Part(bird.gameObject, "Flying", Vector3.zero, new Vector3(0.8f, 0.1f, 0.4f));
-
-        Spawn(player.gameObject, new Vector3(0f, 0f, 0f));
-        Spawn(tusker.gameObject, new Vector3(0f, 0f, 9f));
-        Spawn(brute.gameObject, new Vector3(-7f, 0f, 8f));
-        Spawn(warden.gameObject, new Vector3(9f, 0f, 10f));
-        Spawn(drake.gameObject, new Vector3(-12f, 0f, -2f));
-        Spawn(serpent.gameObject, new Vector3(10f, -1.5f, 28f));
-        Spawn(fish.gameObject, new Vector3(-3f, -1.8f, 20f));
-        Spawn(bird.gameObject, new Vector3(5f, 2.5f, 3f));
-        Spawn(hare.gameObject, new Vector3(-3f, 0f, -3f)).GetComponent<Character>().m_tamed = true;
-        Player.m_localPlayer.SetLookDir(Vector3.forward);
-        GameCamera.instance.Follow();
     }
 
-    private static GameObject Spawn(GameObject prefab, Vector3 position) =>
-        UnityEngine.Object.Instantiate(prefab, position, Quaternion.identity);
+    private static GameObject Spawn(string prefab, Vector3 position) =>
+        UnityEngine.Object.Instantiate(s_prefabs.Find(p => p.name == prefab), position, Quaternion.identity);
 
     private static void Ground(string name, Vector3 center, Vector3 size)
     {
@@ -160,7 +165,7 @@ public static class World
         var go = new GameObject(name) { layer = layer };
         go.transform.SetParent(Engine.Holder.transform, false);
         go.AddComponent<ZNetView>();
-        ZNetScene.instance.m_prefabs.Add(go);
+        s_prefabs.Add(go);
         return go;
     }
 
@@ -218,7 +223,7 @@ public static class World
                 m_attack = new Attack { m_attackAnimation = "attack" }
             }
         };
-        ZNetScene.instance.m_prefabs.Add(go);
+        s_prefabs.Add(go);
         return go;
     }
 }

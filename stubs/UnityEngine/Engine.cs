@@ -31,13 +31,14 @@ namespace UnityEngine
             }
         }
 
-        // A fresh, empty world at time 100 s.
+        // A fresh, empty world at time 100 s; prefabs, like assets, stay.
         public static void Reset()
         {
-            Objects.Clear();
+            foreach (var go in Objects.ToArray())
+                if (go && go.transform.parent == null && go != _holder)
+                    go.DestroyNow();
             PendingDestroys.Clear();
             Events.Clear();
-            _holder = null;
             Time.time = 100f;
             Time.deltaTime = Step;
             Input.Clear();
