@@ -166,7 +166,7 @@ public class Host
             var zdo = player.GetComponent<ZNetView>().GetZDO();
             World.Print($"player at {player.transform.position} synced {zdo.GetPosition()} map-public {ZNet.instance.m_publicReferencePosition}" +
                         $" fly {player.InDebugFlyMode()} god {player.InGodMode()} ghost {player.InGhostMode()}" +
-                        $" cursor {ZCursor.LockState}{(ZCursor.Visible ? " shown" : " hidden")}");
+                        $" camera {GameCamera.instance.transform.forward} cursor {ZCursor.LockState}{(ZCursor.Visible ? " shown" : " hidden")}");
         }
         foreach (var go in Creatures())
         {

@@ -124,7 +124,7 @@ namespace MorphMod
             ZSyncAnimation anim = bird.GetComponentInChildren<ZSyncAnimation>();
 
             Transform t = bird.transform;
-            bool there = _move.sqrMagnitude > 0.01f;
+            bool there = new Vector3(_move.x, Mathf.Max(_move.y, 0f), _move.z).sqrMagnitude > 0.01f;
             // The landed state is read from and written to the ZDO, so it is shared over the
             // network rather than kept locally.
             bool landed = zdo.GetBool(ZDOVars.s_landed, false);
