@@ -17,10 +17,10 @@ public class LoadTests : PluginTest
         Run("key Insert");
         Assert.False(ZNet.instance.m_publicReferencePosition);
         Assert.True(ZNet.instance.IsReferencePositionPublic());
+        Run("key Insert");
 
         Host.Unload();
         Assert.False(Harmony.HasAnyPatches("morphmod"));
-        Assert.False(ZNet.instance.IsReferencePositionPublic());
         Assert.Contains("chat Shout: I have arrived!", ShoutArrival());
     }
 

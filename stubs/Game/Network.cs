@@ -225,7 +225,7 @@ public class ZSyncTransform : MonoBehaviour
     private Vector3 m_velocityCached = Vector3.negativeInfinity;
     private ZDOID m_tempParentCached;
     private Vector3 m_tempRelativePosCached = Vector3.negativeInfinity;
-    private Quaternion m_tempRelativeRotCached;
+    private Quaternion m_tempRelativeRotCached = Quaternion.identity;
     private Vector3 m_tempRelativeVelCached = Vector3.negativeInfinity;
     private Vector3 m_lastPosition;
 

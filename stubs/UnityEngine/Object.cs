@@ -378,7 +378,7 @@ namespace UnityEngine
                     copy.Add(CopyValue(item, map));
                 return copy;
             }
-            if (value.GetType().IsSerializable && !(value is Delegate))
+            if (value.GetType().IsDefined(typeof(SerializableAttribute), false))
             {
                 var copy = RuntimeHelpers.GetUninitializedObject(value.GetType());
                 map[value] = copy;

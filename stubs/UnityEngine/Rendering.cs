@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's renderer (not the real engine): no pixels are drawn. Camera.Render
-// marks its target texture as rendered and counts the renderers on its culling mask it would draw;
+// marks its target texture as rendered and counts the renderers on its culling mask in its view;
 // renderers measure a local box scaled by their transform; textures keep their pixels.
 using System.Collections.Generic;
 
@@ -137,7 +137,7 @@ namespace UnityEngine
         public bool useOcclusionCulling { get; set; }
         public RenderTexture targetTexture { get; set; }
 
-        // Counts the enabled renderers on the culling mask within the far plane.
+        // Counts the enabled renderers on the culling mask whose bounds centre is in view.
         public void Render()
         {
             int count = 0;
@@ -146,11 +146,19 @@ namespace UnityEngine
                 if (!go.activeInHierarchy || (cullingMask & (1 << go.layer)) == 0)
                     continue;
                 foreach (var c in go.components)
-                    if (c is Renderer r && r.enabled && Vector3.Distance(r.bounds.center, transform.position) <= farClipPlane)
+                    if (c is Renderer r && r.enabled && InView(r.bounds.center))
                         count++;
             }
             if (targetTexture)
                 targetTexture.RenderedCount = count;
+        }
+
+        // In front between the clip planes and within the field of view: vertical, and by aspect horizontal.
+        private bool InView(Vector3 point)
+        {
+            Vector3 p = Quaternion.Inverse(transform.rotation) * (point - transform.position);
+            float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            return p.z >= nearClipPlane && p.z <= farClipPlane && Mathf.Abs(p.y) <= p.z * tan && Mathf.Abs(p.x) <= p.z * tan * aspect;
         }
     }
 
