@@ -155,18 +155,18 @@ public class MenuTests : PluginTest
     {
         Open("Creatures");
         Run("click Stone Warden");
-        Assert.True(Drawn("Stomp, Rage, Charged Slam, Beam"));
+        Assert.True(Drawn("Rage, Charged Slam, Beam"));
         Run("click Tusker");
         Assert.Equal(new[]
         {
-            "StoneWarden · boss · 4 attacks", "StormDrake · boss · flies · lands · 2 attacks", "Brute · elite · 2 attacks",
+            "StoneWarden · boss · 3 attacks", "StormDrake · boss · flies · lands · 2 attacks", "Brute · elite · 2 attacks",
             "Gull · bird", "Hare · 0 attacks", "Lurker · 0 attacks", "Perch · fish", "Serpent · water · 1 attack", "Tusker · 1 attack"
         }, Rows());
         Assert.Equal((2, 1), (Times("BOSS"), Times("ELITE")));
 
         foreach (var (search, row) in new[]
         {
-            ("storm", "StormDrake · boss · flies · lands · 2 attacks"), ("stonewarden", "StoneWarden · boss · 4 attacks"),
+            ("storm", "StormDrake · boss · flies · lands · 2 attacks"), ("stonewarden", "StoneWarden · boss · 3 attacks"),
             ("WATER", "Serpent · water · 1 attack"), ("fish", "Perch · fish")
         })
         {

@@ -100,28 +100,29 @@ public class PossessionTests : PluginTest
     public void AttacksStartAtTheAimTargetOrSayWhyOnce()
     {
         var warden = Creature("StoneWarden").GetComponent<Humanoid>();
-        var brute = Creature("Brute").GetComponent<Character>();
+        var ai = warden.GetComponent<BaseAI>();
         Possess("StoneWarden");
-        Run("look Brute", "key Mouse0");
+        // Said on the press only, not while held.
+        Assert.Equal(new[] { "message: Rage: HP ≤ 50%" }, Run("look Brute", "hold Mouse0", "frames 3", "release Mouse0"));
+        Run("key Mouse1");
         Assert.Equal(1, warden.m_attackCount);
-        Assert.Same(brute, warden.m_attackTarget);
+        Assert.Same(Creature("Brute").GetComponent<Character>(), warden.m_attackTarget);
         Assert.Contains("<color=#8E8E96>Target</color>  Brute", Hud);
 
-        // Held, the cooldown is said on the press only.
-        Assert.Equal(new[] { "message: Stomp: 1.0 s" }, Run("frames 50", "hold Mouse0", "frames 3", "release Mouse0"));
-        Assert.Contains("message: Rage: HP ≤ 50%", Run("frames 60", "key Alpha2"));
-        Run("health StoneWarden 0.4", "key Alpha2");
+        // The charged slam holds its charge until the attack is over.
+        Assert.Equal("charging", ai.m_charging);
+        Run("frames 90");
+        Assert.Equal("charging", ai.m_charging);
+        Run("frames 15", "key Alpha3");
+        Assert.Null(ai.m_charging);
         Assert.Equal(2, warden.m_attackCount);
 
-        // The charged slam holds its charge until a moment after the attack.
-        Run("frames 100", "key Alpha3");
-        Assert.Equal("charging", warden.GetComponent<BaseAI>().m_charging);
-        Run("frames 150");
-        Assert.Null(warden.GetComponent<BaseAI>().m_charging);
-
+        // The beam's own interval and the shared gap since any attack, scaled by the setting.
+        Assert.Equal(new[] { "message: Beam: 8.9 s" }, Run("frames 55", "key Alpha3"));
+        Assert.Equal(new[] { "message: Rage: 0.8 s" }, Run("health StoneWarden 0.4", "key Mouse0"));
         Setting<float>("Bosses.AttackCooldownScale").Value = 0f;
-        Run("key Alpha4");
-        Assert.Equal(4, warden.m_attackCount);
+        Run("key Alpha3");
+        Assert.Equal(3, warden.m_attackCount);
     }
 
     [Fact]
@@ -192,13 +193,12 @@ public class PossessionTests : PluginTest
         var warden = Creature("StoneWarden").GetComponent<Character>();
         warden.SetLevel(3);
         Possess("StoneWarden");
-        Run("key Mouse0");
+        Run("key Mouse1");
         Assert.Equal("<b><color=#FF4D5E>Stone Warden</color></b>  <color=#FF4D5E>BOSS</color>  <color=#E879F9>★★</color>\n" +
                      "<color=#FF4D5E>HP</color>  1500 / 1500  (100%)\n" +
-                     "<color=#E879F9>1 · LMB</color>  <color=#5E5E66>Stomp</color>  <color=#8E8E96>2.0 s</color>\n" +
-                     "<color=#E879F9>2 · RMB</color>  <color=#5E5E66>Rage</color>  <color=#FF4D5E>HP ≤ 50%</color>\n" +
-                     "<color=#E879F9>3 · MMB</color>  <color=#5E5E66>Charged Slam</color>  <color=#8E8E96>2.0 s</color>\n" +
-                     "<color=#E879F9>4</color>  <color=#5E5E66>Beam</color>  <color=#8E8E96>2.0 s</color>\n" +
+                     "<color=#E879F9>1 · LMB</color>  <color=#5E5E66>Rage</color>  <color=#FF4D5E>HP ≤ 50%</color>\n" +
+                     "<color=#E879F9>2 · RMB</color>  <color=#5E5E66>Charged Slam</color>  <color=#8E8E96>2.0 s</color>\n" +
+                     "<color=#E879F9>3 · MMB</color>  <color=#5E5E66>Beam</color>  <color=#8E8E96>2.0 s</color>\n" +
                      "<size=12><color=#8E8E96>End — leave creature</color></size>", Hud);
     }
 

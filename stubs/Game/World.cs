@@ -46,7 +46,7 @@ public static class World
             ("text_player_arrived", "I have arrived!"), ("enemy_tusker", "Tusker"), ("enemy_brute", "<color=orange>Brute</color>"),
             ("enemy_warden", "Stone Warden"), ("enemy_drake", "Storm Drake"), ("enemy_serpent", "Serpent"),
             ("animal_hare", "Hare"), ("fish_perch", "Perch"), ("item_bite", "Bite"), ("item_smash", "Smash"),
-            ("item_throw", "Throw"), ("item_stomp", "Stomp"), ("item_rage", "Rage"), ("item_slam", "Charged Slam"),
+            ("item_throw", "Throw"), ("item_rage", "Rage"), ("item_slam", "Charged Slam"),
             ("item_beam", "Beam"), ("item_fireball", "Fireball"), ("item_claw", "Claw"), ("item_takeoff", "Take off")
         })
             Localization.instance.m_translations[token] = text;
@@ -110,7 +110,7 @@ public static class World
         slam.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackDuration = 2f;
         var beam = Item("WardenBeam", "$item_beam");
         beam.GetComponent<ItemDrop>().m_itemData.m_shared.m_aiAttackInterval = 10f;
-        warden.m_defaultItems = new[] { Item("WardenStomp", "$item_stomp"), rage, slam };
+        warden.m_defaultItems = new[] { rage, slam };
         warden.m_randomSets = new[] { new Humanoid.ItemSet { m_items = new[] { beam, slam } } };
         Ai<MonsterAI>(warden).m_minAttackInterval = 2f;
 
@@ -138,12 +138,12 @@ public static class World
         Ai<BaseAI>(hare);
         Ai<BaseAI>(Creature<Character>("Lurker", "$enemy_lurker", Character.Faction.Monsters, 60f, 0.5f, 1.8f));
 
-        var fish = Prefab("Perch", 0).AddComponent<Fish>();
+        var fish = Prefab("Perch").AddComponent<Fish>();
         fish.m_name = "$fish_perch";
         Body(fish.gameObject, 0.1f, new Vector3(0.2f, 0.2f, 0.5f));
         fish.gameObject.AddComponent<Rigidbody>().useGravity = false;
 
-        var bird = Prefab("Gull", 0).AddComponent<RandomFlyingBird>();
+        var bird = Prefab("Gull").AddComponent<RandomFlyingBird>();
         Body(bird.gameObject, 0f, new Vector3(0.4f, 0.3f, 0.4f));
         bird.gameObject.AddComponent<ZSyncAnimation>();
         bird.m_landedModel = Part(bird.gameObject, "Landed", Vector3.zero, new Vector3(0.3f, 0.3f, 0.3f));
@@ -160,9 +160,10 @@ public static class World
         go.AddComponent<Collider>().size = size;
     }
 
-    private static GameObject Prefab(string name, int layer)
+    // Every creature sits on the "character" layer with a ZNetView.
+    private static GameObject Prefab(string name)
     {
-        var go = new GameObject(name) { layer = layer };
+        var go = new GameObject(name) { layer = LayerMask.NameToLayer("character") };
         go.transform.SetParent(Engine.Holder.transform, false);
         go.AddComponent<ZNetView>();
         s_prefabs.Add(go);
@@ -194,7 +195,7 @@ public static class World
     private static T Creature<T>(string name, string token, Character.Faction faction, float health, float radius, float height)
         where T : Character
     {
-        var go = Prefab(name, LayerMask.NameToLayer("character"));
+        var go = Prefab(name);
         Body(go, 0f, new Vector3(radius * 2f, height, radius * 2f));
         go.AddComponent<ZSyncAnimation>();
         var c = go.AddComponent<T>();
