@@ -176,7 +176,7 @@ public class Host
             World.Print($"creature {DisplayName(go)} [{PrefabName(go)}]{stats} at {go.transform.position} flying {flying}" +
                         (c ? $" faction {c.m_faction}" : "") + $" possessed {player && player.m_attachBody == go}");
         }
-        foreach (var r in GUI.Recorded.Where(r => r.Kind != "texture" ? r.Text != "" : true))
+        foreach (var r in GUI.Recorded.Where(r => r.Kind == "texture" || r.Text != ""))
             World.Print(r.Kind == "texture" && r.Texture is RenderTexture rt
                 ? $"texture {r.Texture.name} {rt.width}x{rt.height} renderers {rt.RenderedCount}"
                 : $"{r.Kind} {r.Text}");
