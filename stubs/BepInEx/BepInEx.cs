@@ -52,7 +52,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T> { Value = defaultValue, DefaultValue = defaultValue, Description = description };
+            var entry = new ConfigEntry<T> { Value = defaultValue };
             Entries[section + "." + key] = entry;
             return entry;
         }
@@ -61,8 +61,6 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T>
     {
         public T Value { get; set; }
-        public T DefaultValue { get; internal set; }
-        public string Description { get; internal set; }
     }
 
     public struct KeyboardShortcut

@@ -80,21 +80,10 @@ public class ZDOExtraData
 
 public static class ZDOVars
 {
-    public static int s_velHash = StableHash("vel");
-    public static int s_attachJointHash = StableHash("attachJoint");
-    public static int s_bossCount = StableHash("bosscount");
-    public static int s_landed = StableHash("landed");
-
-    public static int StableHash(string text)
-    {
-        unchecked
-        {
-            int hash = 5381;
-            foreach (char c in text)
-                hash = hash * 33 + c;
-            return hash;
-        }
-    }
+    public static int s_velHash = ZSyncAnimation.GetHash("vel");
+    public static int s_attachJointHash = ZSyncAnimation.GetHash("attachJoint");
+    public static int s_bossCount = ZSyncAnimation.GetHash("bosscount");
+    public static int s_landed = ZSyncAnimation.GetHash("landed");
 }
 
 public class ZDO
@@ -113,7 +102,6 @@ public class ZDO
 
     public bool GetBool(int key, bool fallback) => _values.TryGetValue(key, out var v) && v is bool b ? b : fallback;
     public Vector3 GetVec3(int key, Vector3 fallback) => _values.TryGetValue(key, out var v) && v is Vector3 p ? p : fallback;
-    public string GetString(int key, string fallback = "") => _values.TryGetValue(key, out var v) && v is string s ? s : fallback;
     public void Set(int key, bool value) => _values[key] = value;
     public void Set(int key, Vector3 value) => _values[key] = value;
     public void Set(int key, string value) => _values[key] = value;

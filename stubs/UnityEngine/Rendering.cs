@@ -66,7 +66,6 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => _values[name] = value;
         public void SetColor(string name, Color value) => _values[name] = value;
-        public float GetFloat(string name) => _values.TryGetValue(name, out var v) ? (float)v : 0f;
     }
 
     public class Texture : Object
@@ -90,7 +89,6 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
 
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
 
         public void Apply()
         {
