@@ -488,7 +488,12 @@ internal static class MobMenu
 		GUILayout.BeginVertical(Styles.CardBox);
 		MorphModPlugin.PossessFightMonsters.Value = Styles.Switch(MorphModPlugin.PossessFightMonsters.Value, "Fight monsters instead of players");
 		MorphModPlugin.StayInvisibleAfterPossession.Value = Styles.Switch(MorphModPlugin.StayInvisibleAfterPossession.Value, "Stay invisible after possession");
-		MorphModPlugin.HideFromMap.Value = Styles.Switch(MorphModPlugin.HideFromMap.Value, "Hide from the map while invisible");
+		bool hideFromMap = MorphModPlugin.HideFromMap.Value;
+		MorphModPlugin.HideFromMap.Value = Styles.Switch(hideFromMap, "Hide from the map while invisible");
+		// The map flag others see is set only by the hiding refresh, so a change is applied at once.
+		if (MorphModPlugin.HideFromMap.Value != hideFromMap) {
+			MorphModPlugin.RefreshNetworkHiding();
+		}
 		GUILayout.EndVertical();
 		GUILayout.Label("BOSSES", Styles.Section);
 		GUILayout.BeginVertical(Styles.CardBox);
@@ -651,8 +656,11 @@ internal static class MobMenu
 			ZDO zDO = ZDOMan.instance?.GetZDO(id);
 			if (zDO != null) {
 				// An unloaded creature's record is taken over by this session before being
-				// destroyed.
+				// destroyed; a boss counted in activeBosses lowers it, as a loaded one does.
 				zDO.SetOwner(ZDOMan.GetSessionID());
+				if (zDO.GetBool(ZDOVars.s_bossCount, false) && (bool)ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.activeBosses, out var bosses)) {
+					ZoneSystem.instance.SetGlobalKey(GlobalKeys.activeBosses, Mathf.Max(0f, bosses - 1f));
+				}
 				ZDOMan.instance.DestroyZDO(zDO);
 				count++;
 			}

@@ -276,7 +276,7 @@ namespace MorphMod
             var distHorizontal = radius / Mathf.Sin(Mathf.Atan(Mathf.Tan(halfVertical) * aspect));
             // The 2% margin stops the bounding sphere from touching the frame edges.
             var distance = Mathf.Max(distVertical, distHorizontal) * 1.02f;
-            var focus = model.transform.position + center;
+            var focus = model.transform.position + model.transform.rotation * center;
             var direction = (Quaternion.Euler(12f, 180f, 0f) * Vector3.forward);
             _camera.transform.position = focus - direction * distance;
             _camera.transform.rotation = Quaternion.LookRotation(direction);
@@ -353,8 +353,8 @@ namespace MorphMod
                     UnityEngine.Object.DestroyImmediate(root);
                     return null;
                 }
-                // The center is stored relative to the root, so it stays valid when the live model
-                // is rotated around the root's position.
+                // The center is stored relative to the unturned root; Render turns it with the model
+                // when the model is rotated around the root's position.
                 center = bounds.center - root.transform.position;
                 // The 0.2 lower bound stops very small or flat models from putting the camera
                 // almost inside them.

@@ -80,10 +80,11 @@ public class MorphModPlugin : BaseUnityPlugin
 
     private void Update()
     {
-        // With no network session, invisibility is reset and previews are released once, guarded
-        // by _previewsLive.
+        // With no network session, possession ends, invisibility is reset and previews are
+        // released once, guarded by _previewsLive.
         if (!ZNet.instance)
         {
+            Possession.Stop();
             Invisible = false;
             if (_previewsLive)
             {

@@ -30,6 +30,11 @@ public class HidingTests : PluginTest
         Run("key Insert");
         Assert.True(ZNet.instance.m_publicReferencePosition);
         Assert.Equal(-3000f, MyZdo.GetPosition().y);
+
+        // Switched on in the menu while invisible, it hides the map position at once.
+        Run("key F7", "click Settings", "click Hide from the map while invisible");
+        Assert.False(ZNet.instance.m_publicReferencePosition);
+        Assert.True(ZNet.instance.IsReferencePositionPublic());
     }
 
     [Fact]

@@ -25,11 +25,12 @@ public class LoadTests : PluginTest
     }
 
     [Fact]
-    public void WithNoNetworkSessionInvisibilityResets()
+    public void WithNoNetworkSessionPossessionEndsAndInvisibilityResets()
     {
-        Run("key Insert");
+        Run("key Insert", "look Tusker", "key End");
         Object.DestroyImmediate(ZNet.instance.gameObject);
         Run("hold W", "frames 5", "release W");
+        Assert.False(Me.IsAttached() || Me.InGodMode());
         Assert.Equal(Me.transform.position, MyZdo.GetPosition());
     }
 

@@ -276,7 +276,8 @@ public class MenuTests : PluginTest
         Run("click Spawn");
         var tuskers = All("Tusker").Where(go => go.transform.position.z < 6f).ToList();
         var zdos = tuskers.Select(go => go.GetComponent<ZNetView>().GetZDO().m_uid).ToList();
-        Run("unload Tusker", "look Tusker", "click Possess");
+        // The boss is unloaded, one Tusker is possessed and the other stays loaded.
+        Run("unload StoneWarden", "look Tusker", "click Possess");
         GameObject body = Me.m_attachBody;
         Assert.Contains(body, tuskers);
 
