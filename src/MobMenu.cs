@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using HarmonyLib;
 using UnityEngine;
 using Random = UnityEngine.Random;
 
@@ -39,9 +38,9 @@ internal static class MobMenu
 
 	private const int PreviewHeight = 250;
 
-	private static readonly string[] FilterNames = new string[5] { "All", "Bosses", "Flying", "Water", "Critters" };
+	private static readonly string[] FilterNames = { "All", "Bosses", "Flying", "Water", "Critters" };
 
-	private static Rect _window = new Rect(60f, 60f, 820f, 700f);
+	private static Rect _window = new Rect(60f, 60f, Width, Height);
 
 	private static Vector2 _scroll;
 
@@ -79,7 +78,7 @@ internal static class MobMenu
 	/// Critters always spawn at level 1 whatever stars are set; for other creatures the level is
 	/// the star count plus one, so 2 stars give level 3.
 	/// </summary>
-	private static int Level => ((_selected == null || !_selected.Has(MobTraits.Critter)) ? (_stars + 1) : 1);
+	private static int Level => _selected == null || !_selected.Has(MobTraits.Critter) ? _stars + 1 : 1;
 
 	internal static void Toggle() {
 		IsOpen = !IsOpen;
@@ -119,14 +118,14 @@ internal static class MobMenu
 			GUI.skin = Styles.Skin;
 			// Scales the whole window up on screens taller than 1080 pixels and never scales it
 			// down, so a 2160-pixel-high screen draws everything at 2×.
-			float scale = Mathf.Max(1f, (float)Screen.height / 1080f);
+			float scale = Mathf.Max(1f, Screen.height / 1080f);
 			Matrix4x4 oldMatrix = GUI.matrix;
 			GUI.matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(scale, scale, 1f));
 			// The size is reset every frame so the layout calls cannot grow or shrink the window;
 			// only the position carries over between frames.
-			_window.width = 820f;
-			_window.height = 700f;
-			_window = GUILayout.Window(6948321, _window, DrawWindow, "", Styles.Window, GUILayout.Width(820f), GUILayout.Height(700f));
+			_window.width = Width;
+			_window.height = Height;
+			_window = GUILayout.Window(WindowId, _window, DrawWindow, "", Styles.Window, GUILayout.Width(Width), GUILayout.Height(Height));
 			// The matrix and skin are restored after the window so later IMGUI drawing on the same
 			// frame keeps its own settings.
 			GUI.matrix = oldMatrix;
@@ -137,8 +136,8 @@ internal static class MobMenu
 	private static void DrawWindow(int id) {
 		Player player = Player.m_localPlayer;
 		DrawHeader();
-		GUILayout.BeginHorizontal(GUILayout.ExpandHeight(expand: true));
-		GUILayout.BeginVertical(GUILayout.Width(476f), GUILayout.ExpandHeight(expand: true));
+		GUILayout.BeginHorizontal(GUILayout.ExpandHeight(true));
+		GUILayout.BeginVertical(GUILayout.Width(ListWidth), GUILayout.ExpandHeight(true));
 		switch (_tab) {
 			case Tab.Creatures:
 				DrawCreatures();
@@ -152,16 +151,16 @@ internal static class MobMenu
 		}
 		GUILayout.EndVertical();
 		GUILayout.Space(12f);
-		GUILayout.BeginVertical(GUILayout.Width(304f), GUILayout.ExpandHeight(expand: true));
+		GUILayout.BeginVertical(GUILayout.Width(DetailWidth), GUILayout.ExpandHeight(true));
 		DrawDetail(player);
 		GUILayout.EndVertical();
 		GUILayout.EndHorizontal();
 		GUILayout.BeginHorizontal();
-		GUILayout.BeginVertical(GUILayout.Width(476f));
+		GUILayout.BeginVertical(GUILayout.Width(ListWidth));
 		DrawTabBar();
 		GUILayout.EndVertical();
 		GUILayout.Space(12f);
-		GUILayout.BeginVertical(GUILayout.Width(304f));
+		GUILayout.BeginVertical(GUILayout.Width(DetailWidth));
 		DrawStatusCard();
 		GUILayout.EndVertical();
 		GUILayout.EndHorizontal();
@@ -173,8 +172,8 @@ internal static class MobMenu
 	private static void DrawHeader() {
 		GUILayout.BeginHorizontal(GUILayout.Height(30f));
 		GUILayout.Label("◈", Styles.TitleIcon, GUILayout.Width(22f), GUILayout.Height(28f));
-		GUILayout.Label("MorphMod", Styles.Title, GUILayout.Width(98f), GUILayout.Height(28f));
-		GUILayout.Label("v2.0.0", Styles.Value, GUILayout.Width(44f), GUILayout.Height(28f));
+		GUILayout.Label(MorphModPlugin.Name, Styles.Title, GUILayout.Width(98f), GUILayout.Height(28f));
+		GUILayout.Label("v" + MorphModPlugin.Version, Styles.Value, GUILayout.Width(44f), GUILayout.Height(28f));
 		GUILayout.FlexibleSpace();
 		if (GUILayout.Button("✕", Styles.IconButton, GUILayout.Width(28f), GUILayout.Height(28f))) {
 			IsOpen = false;
@@ -195,13 +194,13 @@ internal static class MobMenu
 		}
 		List<MobEntry> mobs = MobUtils.GetMobList();
 		GUILayout.BeginHorizontal();
-		for (int j = 0; j < FilterNames.Length; j++) {
-			Filter item = (Filter)j;
+		for (int i = 0; i < FilterNames.Length; i++) {
+			Filter filter = (Filter)i;
 			// The Bosses chip is hidden when bosses are not allowed, but bosses still count under
 			// All.
-			if (item != Filter.Bosses || MorphModPlugin.AllowBosses.Value) {
-				if (GUILayout.Button(FilterNames[j] + "  " + CountFor(mobs, item), (_filter == item) ? Styles.ChipOn : Styles.Chip)) {
-					_filter = item;
+			if (filter != Filter.Bosses || MorphModPlugin.AllowBosses.Value) {
+				if (GUILayout.Button(FilterNames[i] + "  " + CountFor(mobs, filter), _filter == filter ? Styles.ChipOn : Styles.Chip)) {
+					_filter = filter;
 					_scroll = Vector2.zero;
 				}
 			}
@@ -222,13 +221,13 @@ internal static class MobMenu
 		}
 		// The list is virtualised: every row still reserves its 54-pixel rect so the scroll height
 		// is right, but only rows near the visible area are drawn.
-		_scroll = GUILayout.BeginScrollView(_scroll, false, false, GUIStyle.none, GUI.skin.verticalScrollbar, GUILayout.ExpandHeight(expand: true));
+		_scroll = GUILayout.BeginScrollView(_scroll, false, false, GUIStyle.none, GUI.skin.verticalScrollbar, GUILayout.ExpandHeight(true));
 		// The view band starts one row above the scroll offset so a partly visible top row is
 		// still drawn.
-		float viewTop = _scroll.y - 54f;
-		float viewBottom = _scroll.y + 700f;
+		float viewTop = _scroll.y - RowHeight;
+		float viewBottom = _scroll.y + Height;
 		for (int i = 0; i < Visible.Count; i++) {
-			Rect rect = GUILayoutUtility.GetRect(10f, 54f, GUILayout.ExpandWidth(expand: true));
+			Rect rect = GUILayoutUtility.GetRect(10f, RowHeight, GUILayout.ExpandWidth(true));
 			// Rects taken during the Layout event are not final, so rows are drawn only on the
 			// later events.
 			if (Event.current.type != EventType.Layout && rect.yMax >= viewTop && rect.y <= viewBottom) {
@@ -274,7 +273,7 @@ internal static class MobMenu
 		// The thumbnail clamps the chosen stars to this creature's maximum, so each row shows the
 		// level it would really spawn at.
 		Texture thumbnail = MobPreview.GetThumbnail(mob.Prefab, mob.Has(MobTraits.Critter) ? 1 : (Mathf.Min(_stars, mob.MaxStars) + 1));
-		if ((bool)thumbnail) {
+		if (thumbnail) {
 			GUI.DrawTexture(new Rect(thumb.x + 3f, thumb.y + 3f, thumb.width - 6f, thumb.height - 6f), thumbnail, ScaleMode.ScaleToFit, alphaBlend: false);
 		} else {
 			GUI.Label(thumb, "◆", Styles.ThumbEmpty);
@@ -294,8 +293,8 @@ internal static class MobMenu
 	}
 
 	private static void DrawName(Rect rect, MobEntry mob, GUIStyle normal) {
-		GUIStyle style = (mob.IsBoss ? Styles.RowTitleBoss : (mob.Has(MobTraits.Elite) ? Styles.RowTitleElite : normal));
-		string badge = (mob.IsBoss ? "BOSS" : (mob.Has(MobTraits.Elite) ? "ELITE" : null));
+		GUIStyle style = mob.IsBoss ? Styles.RowTitleBoss : mob.Has(MobTraits.Elite) ? Styles.RowTitleElite : normal;
+		string badge = mob.IsBoss ? "BOSS" : mob.Has(MobTraits.Elite) ? "ELITE" : null;
 		if (badge == null) {
 			GUI.Label(rect, mob.Name, style);
 			return;
@@ -309,7 +308,7 @@ internal static class MobMenu
 
 	private static void Select(MobEntry mob) {
 		// Reselecting the same entry does nothing, so the detail scroll and stars are kept.
-		if (!((object)_selected == (object)mob)) {
+		if (_selected != mob) {
 			_selected = mob;
 			_detailScroll = Vector2.zero;
 			if (mob != null) {
@@ -346,7 +345,7 @@ internal static class MobMenu
 	}
 
 	private static void DrawDetail(Player player) {
-		GUILayout.BeginVertical(Styles.CardBox, GUILayout.ExpandHeight(expand: true));
+		GUILayout.BeginVertical(Styles.CardBox, GUILayout.ExpandHeight(true));
 		MobEntry mob = _selected;
 		if (mob == null || !mob.Prefab) {
 			GUILayout.FlexibleSpace();
@@ -355,14 +354,14 @@ internal static class MobMenu
 			GUILayout.EndVertical();
 			return;
 		}
-		Rect view = GUILayoutUtility.GetRect(280f, 250f, GUILayout.ExpandWidth(expand: true));
+		Rect view = GUILayoutUtility.GetRect(PreviewWidth, PreviewHeight, GUILayout.ExpandWidth(true));
 		Event ev = Event.current;
 		if (ev.type == EventType.Repaint) {
 			Styles.PreviewBox.Draw(view, false, false, false, false);
 		}
-		// The preview texture is asked for at twice the 280×250 box size.
-		Texture live = MobPreview.GetLive(mob.Prefab, Level, 560, 500);
-		if ((bool)live) {
+		// The preview texture is asked for at twice the preview box size.
+		Texture live = MobPreview.GetLive(mob.Prefab, Level, PreviewWidth * 2, PreviewHeight * 2);
+		if (live) {
 			GUI.DrawTexture(new Rect(view.x + 4f, view.y + 4f, view.width - 8f, view.height - 8f), live, ScaleMode.ScaleToFit, alphaBlend: false);
 		} else {
 			GUI.Label(view, "Loading model…", _centerHint ?? GUIStyle.none);
@@ -375,11 +374,11 @@ internal static class MobMenu
 			ev.Use();
 		}
 		GUILayout.Space(8f);
-		_detailScroll = GUILayout.BeginScrollView(_detailScroll, false, false, GUIStyle.none, GUI.skin.verticalScrollbar, GUILayout.ExpandHeight(expand: true));
+		_detailScroll = GUILayout.BeginScrollView(_detailScroll, false, false, GUIStyle.none, GUI.skin.verticalScrollbar, GUILayout.ExpandHeight(true));
 		// A fresh style is built each draw so the title colour change does not alter the shared
 		// DetailTitle style.
 		GUIStyle title = new GUIStyle(Styles.DetailTitle);
-		title.normal.textColor = (mob.IsBoss ? Styles.Boss : (mob.Has(MobTraits.Elite) ? Styles.Elite : Styles.Text));
+		title.normal.textColor = mob.IsBoss ? Styles.Boss : mob.Has(MobTraits.Elite) ? Styles.Elite : Styles.Text;
 		GUILayout.BeginHorizontal();
 		GUILayout.Label(mob.Name, title);
 		if (mob.IsBoss || mob.Has(MobTraits.Elite)) {
@@ -397,7 +396,7 @@ internal static class MobMenu
 				if (GUILayout.Button(on ? "★" : "☆", on ? Styles.StarOn : Styles.StarOff, GUILayout.Width(24f), GUILayout.Height(26f))) {
 					// Clicking the highest lit star turns it off, so a second click on star 1 goes
 					// back to 0 stars.
-					_stars = ((_stars != star) ? star : (star - 1));
+					_stars = _stars != star ? star : star - 1;
 				}
 			}
 			GUILayout.FlexibleSpace();
@@ -406,8 +405,8 @@ internal static class MobMenu
 			if (mob.BaseHealth > 0f) {
 				// Health is shown as base health times level, and damage as 1 plus 0.5 per level
 				// above 1, so level 3 reads ×2.0.
-				StatLine("Health", Mathf.RoundToInt(mob.BaseHealth * (float)Level).ToString("N0"));
-				StatLine("Damage", "×" + (1f + (float)(Level - 1) * 0.5f).ToString("0.0#"));
+				StatLine("Health", Mathf.RoundToInt(mob.BaseHealth * Level).ToString("N0"));
+				StatLine("Damage", "×" + (1f + (Level - 1) * 0.5f).ToString("0.0#"));
 			}
 			if (!string.IsNullOrEmpty(mob.AttackNames)) {
 				GUILayout.Space(6f);
@@ -430,7 +429,7 @@ internal static class MobMenu
 		GUILayout.FlexibleSpace();
 		GUILayout.EndHorizontal();
 		GUILayout.BeginHorizontal();
-		if (GUILayout.Button((_count > 1) ? ("Spawn ×" + _count) : "Spawn", Styles.GhostButton, GUILayout.Height(36f))) {
+		if (GUILayout.Button(_count > 1 ? "Spawn ×" + _count : "Spawn", Styles.GhostButton, GUILayout.Height(36f))) {
 			SpawnMany(mob, player);
 		}
 		if (GUILayout.Button("Become", Styles.AccentButton, GUILayout.Height(36f))) {
@@ -454,7 +453,7 @@ internal static class MobMenu
 			GameObject target = MobUtils.FindLookTarget(MorphModPlugin.PossessTargetRange.Value);
 			// A possessed creature is never despawned from here, since it may be the player's
 			// current body.
-			if ((bool)target && !Possession.IsPossessed(target)) {
+			if (target && !Possession.IsPossessed(target)) {
 				MorphModPlugin.Message("Despawned: " + MobUtils.DisplayName(target));
 				MobUtils.Despawn(target);
 			} else {
@@ -469,7 +468,7 @@ internal static class MobMenu
 		GUILayout.EndVertical();
 		// The radius query runs on every GUI event while this tab is open so the count on the
 		// button stays current.
-		List<GameObject> creatures = MobUtils.GetMobsInRadius(((Component)player).transform.position, _radius, _includeTamed, _includeBosses);
+		List<GameObject> creatures = MobUtils.GetMobsInRadius(player.transform.position, _radius, _includeTamed, _includeBosses);
 		if (GUILayout.Button("Despawn all in radius  (" + creatures.Count + ")", Styles.DangerButton, GUILayout.Height(34f))) {
 			foreach (GameObject creature in creatures) {
 				MobUtils.Despawn(creature);
@@ -508,19 +507,19 @@ internal static class MobMenu
 		MorphModPlugin.AimAssistAngle.Value = Mathf.Round(angle);
 		GUILayout.EndVertical();
 		GUILayout.FlexibleSpace();
-		GUILayout.Label(MorphModPlugin.MenuKey.Value.ToString() + " or Esc closes the menu  ·  " + MorphModPlugin.PossessKey.Value.ToString() + " possesses / leaves", Styles.Hint);
+		GUILayout.Label(MorphModPlugin.MenuKey.Value + " or Esc closes the menu  ·  " + MorphModPlugin.PossessKey.Value + " possesses / leaves", Styles.Hint);
 	}
 
 	private static void DrawStatusCard() {
 		GUILayout.BeginHorizontal(Styles.CardBox, GUILayout.Height(50f));
 		GUILayout.BeginVertical();
 		Character mob = Possession.Mob;
-		if (Possession.IsActive && (bool)Possession.Body) {
+		if (Possession.IsActive && Possession.Body) {
 			string name = MobUtils.DisplayName(Possession.Body);
-			GUILayout.Label(((bool)mob && mob.IsBoss()) ? ("<color=#FF4D5E>" + name + "</color>") : name, Styles.StatusTitle);
+			GUILayout.Label(mob && mob.IsBoss() ? "<color=" + Styles.BossHex + ">" + name + "</color>" : name, Styles.StatusTitle);
 			GUILayout.Label(mob ? ("HP " + Mathf.CeilToInt(mob.GetHealth()).ToString("N0") + " / " + Mathf.CeilToInt(mob.GetMaxHealth()).ToString("N0") + "  ·  " + Mathf.RoundToInt(mob.GetHealthPercentage() * 100f) + "%") : "critter", Styles.StatusSub);
 		} else {
-			GUILayout.Label("<color=#A6A6B0>Not possessing</color>", Styles.StatusTitle);
+			GUILayout.Label("<color=" + Styles.DimHex + ">Not possessing</color>", Styles.StatusTitle);
 			GUILayout.Label("Look at a creature, press " + MorphModPlugin.PossessKey.Value, Styles.StatusSub);
 		}
 		GUILayout.EndVertical();
@@ -531,7 +530,7 @@ internal static class MobMenu
 			}
 		} else if (GUILayout.Button("Possess", Styles.AccentButton, GUILayout.Width(72f), GUILayout.Height(32f))) {
 			GameObject target = MobUtils.FindLookTarget(MorphModPlugin.PossessTargetRange.Value);
-			if ((bool)target) {
+			if (target) {
 				Possession.Start(target, false);
 			} else {
 				MorphModPlugin.Message("No creature in sight");
@@ -549,10 +548,10 @@ internal static class MobMenu
 	}
 
 	private static void DrawTab(Tab tab, string icon, string label) {
-		Rect cell = GUILayoutUtility.GetRect(10f, 38f, GUILayout.ExpandWidth(expand: true));
+		Rect cell = GUILayoutUtility.GetRect(10f, 38f, GUILayout.ExpandWidth(true));
 		bool selected = _tab == tab;
 		bool hover = cell.Contains(Event.current.mousePosition);
-		if (Event.current.type == EventType.Repaint & hover && !selected) {
+		if (Event.current.type == EventType.Repaint && hover && !selected) {
 			Styles.RowHover.Draw(cell, false, false, false, false);
 		}
 		GUI.Label(new Rect(cell.x, cell.y, cell.width, 22f), icon, selected ? Styles.TabIconOn : Styles.TabIcon);
@@ -565,17 +564,17 @@ internal static class MobMenu
 
 	private static Vector3 SpawnPoint(Player player, GameObject prefab) {
 		// Bosses spawn 10 metres ahead instead of 3 so they do not appear on top of the player.
-		float distance = ((bool)prefab.GetComponent<Character>() && prefab.GetComponent<Character>().m_boss) ? 10f : 3f;
-		Vector3 point = ((Component)player).transform.position + ((Component)player).transform.forward * distance + Vector3.up;
+		float distance = prefab.GetComponent<Character>() && prefab.GetComponent<Character>().m_boss ? 10f : 3f;
+		Vector3 point = player.transform.position + player.transform.forward * distance + Vector3.up;
 		ZoneSystem zones = ZoneSystem.instance;
 		if (!zones) {
 			return point;
 		}
-		if ((bool)prefab.GetComponent<Fish>()) {
+		if (prefab.GetComponent<Fish>()) {
 			// Fish search ahead in 3-metre steps up to 30 metres for ground at least 1 metre below
 			// water level.
 			for (float d = 3f; d <= 30f; d += 3f) {
-				Vector3 candidate = ((Component)player).transform.position + ((Component)player).transform.forward * d;
+				Vector3 candidate = player.transform.position + player.transform.forward * d;
 				if (zones.GetSolidHeight(candidate, out var ground, 1000) && ground < zones.m_waterLevel - 1f) {
 					// The fish is placed 0.8 metres below the surface, but never lower than 0.3
 					// metres above the ground.
@@ -585,7 +584,7 @@ internal static class MobMenu
 			}
 			// With no water found, the fish falls back to the normal point in front of the player.
 			MorphModPlugin.Message("No water in front of you, the fish spawned on land");
-		} else if ((bool)prefab.GetComponent<RandomFlyingBird>()) {
+		} else if (prefab.GetComponent<RandomFlyingBird>()) {
 			point += Vector3.up * 2f;
 		}
 		return point;
@@ -598,14 +597,14 @@ internal static class MobMenu
 		Vector3 origin = SpawnPoint(player, mob.Prefab);
 		// The scatter radius grows with the amount, so 4 creatures spread within 2.5 metres, and a
 		// single one lands exactly on the point.
-		float radius = ((_count == 1) ? 0f : (1.5f + (float)_count * 0.25f));
+		float radius = _count == 1 ? 0f : 1.5f + _count * 0.25f;
 		for (int i = 0; i < _count; i++) {
 			Vector2 offset = Random.insideUnitCircle * radius;
 			// Each spawn is remembered by its network id so Despawn Mine can find it after it
 			// unloads or reloads.
 			Remember(MobUtils.Spawn(mob.Prefab, origin + new Vector3(offset.x, 0f, offset.y), Level));
 		}
-		MorphModPlugin.Message("Spawned: " + mob.Name + StarsText() + ((_count > 1) ? (" ×" + _count) : ""));
+		MorphModPlugin.Message("Spawned: " + mob.Name + StarsText() + (_count > 1 ? " ×" + _count : ""));
 	}
 
 	private static void SpawnAndPossess(MobEntry mob, Player player) {
@@ -615,7 +614,7 @@ internal static class MobMenu
 		// Become spawns one creature and possesses it, ignoring the amount, and does not record it
 		// among spawned creatures.
 		GameObject go = MobUtils.Spawn(mob.Prefab, SpawnPoint(player, mob.Prefab), Level);
-		if ((bool)go) {
+		if (go) {
 			Possession.Start(go, true);
 			// The menu closes only when the spawn returned an object.
 			IsOpen = false;
@@ -623,7 +622,7 @@ internal static class MobMenu
 	}
 
 	private static string StarsText() {
-		return (Level <= 1) ? "" : (" " + new string('★', Level - 1));
+		return Level <= 1 ? "" : " " + new string('★', Level - 1);
 	}
 
 	private static void Remember(GameObject? go) {
@@ -632,7 +631,7 @@ internal static class MobMenu
 		}
 		ZNetView? netView = go.GetComponent<ZNetView>();
 		// Only objects with a valid network view have an id that can be looked up later.
-		if ((bool)netView && netView.IsValid()) {
+		if (netView && netView.IsValid()) {
 			Spawned.Add(netView.GetZDO().m_uid);
 		}
 	}
@@ -642,26 +641,26 @@ internal static class MobMenu
 		foreach (ZDOID id in Spawned) {
 			// A creature that is loaded is despawned through its live object, and a possessed one
 			// is skipped but still forgotten.
-			GameObject live = (ZNetScene.instance ? ZNetScene.instance.FindInstance(id) : null);
-			if ((bool)live) {
+			GameObject live = ZNetScene.instance ? ZNetScene.instance.FindInstance(id) : null;
+			if (live) {
 				if (!Possession.IsPossessed(live)) {
 					ZNetView? netView = live.GetComponent<ZNetView>();
-					if ((bool)netView && netView.IsValid()) {
+					if (netView && netView.IsValid()) {
 						MobUtils.Despawn(live);
 						count++;
 					}
 				}
 				continue;
 			}
-			ZDO zDO = ZDOMan.instance?.GetZDO(id);
-			if (zDO != null) {
+			ZDO zdo = ZDOMan.instance?.GetZDO(id);
+			if (zdo != null) {
 				// An unloaded creature's record is taken over by this session before being
 				// destroyed; a boss counted in activeBosses lowers it, as a loaded one does.
-				zDO.SetOwner(ZDOMan.GetSessionID());
-				if (zDO.GetBool(ZDOVars.s_bossCount, false) && (bool)ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.activeBosses, out var bosses)) {
+				zdo.SetOwner(ZDOMan.GetSessionID());
+				if (zdo.GetBool(ZDOVars.s_bossCount, false) && ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.activeBosses, out var bosses)) {
 					ZoneSystem.instance.SetGlobalKey(GlobalKeys.activeBosses, Mathf.Max(0f, bosses - 1f));
 				}
-				ZDOMan.instance.DestroyZDO(zDO);
+				ZDOMan.instance.DestroyZDO(zdo);
 				count++;
 			}
 		}
