@@ -75,10 +75,9 @@ namespace MorphMod
 
         internal static float GetAltitude(Character mob)
         {
-            int mask = SolidMask;
             // Cast from half a unit above the mob so a mob resting on the ground still hits the
             // surface under it.
-            if (Physics.Raycast(mob.transform.position + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 1000f, mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(mob.transform.position + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 1000f, SolidMask, QueryTriggerInteraction.Ignore))
             {
                 return mob.transform.position.y - hit.point.y;
             }
@@ -260,7 +259,7 @@ namespace MorphMod
             float left = item.m_shared.m_aiAttackInterval * scale - (Time.time - item.m_lastAttackTime);
             if (ai is MonsterAI monster)
             {
-                float since = ((Character)mob).GetTimeSinceLastAttack();
+                float since = mob.GetTimeSinceLastAttack();
                 // The monster's shared minimum gap since any attack also counts, and the longer of
                 // the two waits wins.
                 left = Mathf.Max(left, monster.m_minAttackInterval * scale - since);

@@ -108,7 +108,7 @@ public class MorphModPlugin : BaseUnityPlugin
         }
 
         // Closing the menu is always allowed. Opening it needs free input and admin rights.
-        if (MenuKey.Value.IsDown() && !(!MobMenu.IsOpen && !CanTakeInput()) && (MobMenu.IsOpen || RequireAdmin()))
+        if (MenuKey.Value.IsDown() && (MobMenu.IsOpen || CanTakeInput()) && (MobMenu.IsOpen || RequireAdmin()))
             MobMenu.Toggle();
 
         // While the menu is open or a text field has focus, no other hotkey is handled, including

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Text;
@@ -627,20 +626,20 @@ namespace MorphMod
             Styles.Ensure();
             var style = Styles.Hud;
             var sb = new StringBuilder();
-            sb.Append("<b><color=").Append(IsBoss ? "#FF4D5E" : "#E879F9")
+            sb.Append("<b><color=").Append(IsBoss ? Styles.BossHex : Styles.AccentHex)
                 .Append(">").Append(MobUtils.DisplayName(_body)).Append("</color></b>");
 
             if (_mob)
             {
                 if (_mob.IsBoss())
-                    sb.Append("  <color=#FF4D5E>BOSS</color>");
+                    sb.Append("  <color=" + Styles.BossHex + ">BOSS</color>");
                 // Level 1 shows no stars; level 3 shows two.
                 int stars = Mathf.Max(0, _mob.GetLevel() - 1);
                 if (stars > 0)
-                    sb.Append("  <color=#E879F9>").Append(new string('★', stars)).Append("</color>");
+                    sb.Append("  <color=" + Styles.AccentHex + ">").Append(new string('★', stars)).Append("</color>");
 
                 // Rounded up so a living creature at 0.4 health shows 1, not 0.
-                sb.Append("\n<color=#FF4D5E>HP</color>  ")
+                sb.Append("\n<color=" + Styles.BossHex + ">HP</color>  ")
                     .Append(Mathf.CeilToInt(_mob.GetHealth())).Append(" / ")
                     .Append(Mathf.CeilToInt(_mob.GetMaxHealth()))
                     .Append("  (").Append(Mathf.RoundToInt(_mob.GetHealthPercentage() * 100f)).Append("%)");
@@ -662,14 +661,14 @@ namespace MorphMod
                         float cooldown = _humanoid ? BossMechanics.CooldownLeft(_humanoid, _ai, item) : 0f;
                         bool ready = blocked == null && cooldown <= 0f;
 
-                        sb.Append("\n<color=#E879F9>").Append(i + 1);
+                        sb.Append("\n<color=" + Styles.AccentHex + ">").Append(i + 1);
                         if (i < keys.Length)
                             sb.Append(" · ").Append(keys[i]);
                         sb.Append("</color>  ");
                         sb.Append(ready ? "<color=#F2F2F5>" : "<color=#5E5E66>")
                             .Append(AttackName(item)).Append("</color>");
                         if (blocked != null)
-                            sb.Append("  <color=#FF4D5E>").Append(blocked).Append("</color>");
+                            sb.Append("  <color=" + Styles.BossHex + ">").Append(blocked).Append("</color>");
                         else if (cooldown > 0f)
                             sb.Append("  <color=#8E8E96>").Append(cooldown.ToString("0.0")).Append(" s</color>");
                     }
