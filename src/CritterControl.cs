@@ -115,22 +115,22 @@ namespace MorphMod
         // rest of its update - this takes it off the ground and settles it again.
         private static void DriveBird(RandomFlyingBird bird, float dt)
         {
-            ZNetView zr = bird.GetComponent<ZNetView>();
-            if (!zr || !zr.IsValid())
+            ZNetView nview = bird.GetComponent<ZNetView>();
+            if (!nview || !nview.IsValid())
             {
                 return;
             }
-            ZDO zdo = zr.GetZDO();
+            ZDO zdo = nview.GetZDO();
             ZSyncAnimation anim = bird.GetComponentInChildren<ZSyncAnimation>();
 
             Transform t = bird.transform;
-            bool there = new Vector3(_move.x, Mathf.Max(_move.y, 0f), _move.z).sqrMagnitude > 0.01f;
+            bool moving = new Vector3(_move.x, Mathf.Max(_move.y, 0f), _move.z).sqrMagnitude > 0.01f;
             // The landed state is read from and written to the ZDO, so it is shared over the
             // network rather than kept locally.
             bool landed = zdo.GetBool(ZDOVars.s_landed, false);
 
             // Moving while not holding down takes off. Holding down keeps it landed.
-            if (landed && there && !_down)
+            if (landed && moving && !_down)
             {
                 landed = false;
                 zdo.Set(ZDOVars.s_landed, false);
@@ -179,7 +179,7 @@ namespace MorphMod
 
                 // Lands only when down is held with no movement, a floor is known and the bird is
                 // within 0.6 units of it.
-                if (_down && !there && floor > float.MinValue && next.y - floor < 0.6f)
+                if (_down && !moving && floor > float.MinValue && next.y - floor < 0.6f)
                 {
                     landed = true;
                     zdo.Set(ZDOVars.s_landed, true);
@@ -207,7 +207,6 @@ namespace MorphMod
                 }
             }
 
-            // Flap when going fast, climbing or moving slowly.
             if (anim && !landed)
             {
                 // Flaps below half speed, when climbing, or when going fast.

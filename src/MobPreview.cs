@@ -427,8 +427,6 @@ namespace MorphMod
             }
             foreach (var trail in clone.GetComponentsInChildren<TrailRenderer>(true)) trail.enabled = false;
             foreach (var line in clone.GetComponentsInChildren<LineRenderer>(true)) line.enabled = false;
-            // Behaviours are destroyed in up to eight rounds, each sparing those another remaining
-            // behaviour requires via RequireComponent; whatever is left is disabled.
             var monos = new List<MonoBehaviour>(clone.GetComponentsInChildren<MonoBehaviour>(true));
             // Destroying a component that another one needs through RequireComponent fails, so
             // needed components are kept until the ones that need them are gone; after eight

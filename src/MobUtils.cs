@@ -354,19 +354,19 @@ internal static class MobUtils
     {
         if (!go)
             return;
-        var zn = go.GetComponent<ZNetView>();
-        if (!zn || !zn.IsValid())
+        var nview = go.GetComponent<ZNetView>();
+        if (!nview || !nview.IsValid())
             return;
         // Ownership is claimed first so the local peer owns the ZDO that is destroyed.
-        zn.ClaimOwnership();
+        nview.ClaimOwnership();
         var character = go.GetComponent<Character>();
-        var zdo = zn.GetZDO();
+        var zdo = nview.GetZDO();
         // A boss that was counted in the activeBosses global key lowers it by one, never below 0,
         // so the count stays in step after removal.
         if (character && character.IsBoss() && zdo.GetBool(ZDOVars.s_bossCount, false) && ZoneSystem.instance &&
             ZoneSystem.instance.GetGlobalKey(GlobalKeys.activeBosses, out var count))
             ZoneSystem.instance.SetGlobalKey(GlobalKeys.activeBosses, Mathf.Max(0f, count - 1f));
-        zn.Destroy();
+        nview.Destroy();
     }
 
     internal static List<GameObject> GetMobsInRadius(Vector3 center, float radius, bool includeTamed, bool includeBosses)
