@@ -1,7 +1,7 @@
 using UnityEngine;
 using Xunit;
 
-// J3 invisibility, J4 fly.
+// Invisibility and fly.
 public class HidingTests : PluginTest
 {
     private static Vector3 SyncedVelocity => MyZdo.GetVec3(ZDOVars.s_velHash, Vector3.one);

@@ -3,7 +3,7 @@ using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
-// J1 load and unload, J2 no arrival shout.
+// Loading and unloading, and the arrival shout.
 public class LoadTests : PluginTest
 {
     [Fact]

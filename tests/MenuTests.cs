@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// J11 creature menu, J12 browse, J13 spawn, J14 become, J15 despawn, J16 settings; then the rules they rest on.
+// The creature menu: opening, browsing, spawn, become, despawn and settings; then the rules they rest on.
 // The menu's own state (tab, search, filter, selection, stars, amount, radius, switches, my spawns) lives on
 // between tests, so each test sets what it needs through the menu's controls.
 public class MenuTests : PluginTest

@@ -2,7 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// J5 possess and leave, J6 drive the body, J7 attack, J8 critters, J9 HUD, J10 body lost.
+// Possessing and leaving, driving the body, attacks, critters, the HUD and losing the body.
 public class PossessionTests : PluginTest
 {
     private System.Collections.Generic.List<string> Possess(string name) => Run("look " + name, "key End");
