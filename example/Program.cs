@@ -3,8 +3,7 @@
 
 var host = new Host();
 string line;
-var input = System.Console.In;
-while ((line = input.ReadLine()) != null)
+while ((line = System.Console.ReadLine()) != null)
 {
     if (string.IsNullOrWhiteSpace(line) || line.StartsWith("#"))
         continue;

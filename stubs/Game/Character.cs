@@ -40,7 +40,7 @@ public class Character : MonoBehaviour
     private float m_verticalSpeed;
     private Vector3 m_moveDir, m_lookDir = Vector3.forward;
 
-    // Every live character in the world; the list itself, so a fresh world can clear it.
+    // Every live character in the world, the live list and not a copy: each adds itself in Awake and leaves in OnDestroy.
     public static List<Character> GetAllCharacters() => s_characters;
 
     protected virtual void Awake()

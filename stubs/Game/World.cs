@@ -81,8 +81,7 @@ public static class World
         player.gameObject.AddComponent<PlayerController>();
         player.gameObject.AddComponent<ZSyncTransform>();
         player.m_jumpForce = 6f;
-        var visual = Part(player.gameObject, "Visual", new Vector3(0f, 0.9f, 0f), new Vector3(0.8f, 1.8f, 0.8f));
-        player.m_visual = visual;
+        player.m_visual = Part(player.gameObject, "Visual", new Vector3(0f, 0.9f, 0f), new Vector3(0.8f, 1.8f, 0.8f));
 
         var bite = Item("TuskerBite", "$item_bite");
         var tusker = Creature<Humanoid>("Tusker", "$enemy_tusker", Character.Faction.Animals, 20f, 0.6f, 1.2f);

@@ -139,7 +139,7 @@ namespace UnityEngine
 
         public static string GetNameOfFocusedControl() => s_focusName ?? "";
 
-        // rect is relative to the current window: a drag that starts inside it moves the window.
+        // rect is relative to the current window: a drag event whose position lies inside it moves the window.
         public static void DragWindow(Rect rect)
         {
             Event e = Event.current;

@@ -76,8 +76,7 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            var go = Copier.CopyHierarchy((GameObject)(Object)original, null, false, position, rotation);
-            return (T)(Object)go;
+            return (T)(Object)Copier.CopyHierarchy((GameObject)(Object)original, null, false, position, rotation);
         }
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
