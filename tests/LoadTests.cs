@@ -52,10 +52,10 @@ public class LoadTests : PluginTest
     private static string[] Send(Talker.Type type, string text)
     {
         var lines = new System.Collections.Generic.List<string>();
-        var output = World.Output;
+        var previous = World.Output;
         World.Output = lines.Add;
         Chat.instance.SendText(type, text);
-        World.Output = output;
+        World.Output = previous;
         return lines.ToArray();
     }
 }

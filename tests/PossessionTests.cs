@@ -177,14 +177,14 @@ public class PossessionTests : PluginTest
         Run("key End");
 
         var gull = Creature("Gull");
-        var landed = gull.GetComponent<RandomFlyingBird>().m_landedModel;
+        var landedModel = gull.GetComponent<RandomFlyingBird>().m_landedModel;
         Possess("Gull");
         Assert.Contains("Hold Ctrl near the ground to land", Hud);
         Run("hold LeftControl", "frames 150", "release LeftControl");
-        Assert.True(gull.GetComponent<ZNetView>().GetZDO().GetBool(ZDOVars.s_landed, false) && landed.activeSelf);
+        Assert.True(gull.GetComponent<ZNetView>().GetZDO().GetBool(ZDOVars.s_landed, false) && landedModel.activeSelf);
         Assert.InRange(gull.transform.position.y, 0.2f, 0.8f);
         Run("hold W", "frames 20", "release W");
-        Assert.False(gull.GetComponent<ZNetView>().GetZDO().GetBool(ZDOVars.s_landed, false) || landed.activeSelf);
+        Assert.False(gull.GetComponent<ZNetView>().GetZDO().GetBool(ZDOVars.s_landed, false) || landedModel.activeSelf);
     }
 
     [Fact]
