@@ -657,8 +657,8 @@ internal static class MobMenu
 				// An unloaded creature's record is taken over by this session before being
 				// destroyed; a boss counted in activeBosses lowers it, as a loaded one does.
 				zdo.SetOwner(ZDOMan.GetSessionID());
-				if (zdo.GetBool(ZDOVars.s_bossCount, false) && ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.activeBosses, out var bosses)) {
-					ZoneSystem.instance.SetGlobalKey(GlobalKeys.activeBosses, Mathf.Max(0f, bosses - 1f));
+				if (zdo.GetBool(ZDOVars.s_bossCount, false)) {
+					MobUtils.LowerActiveBosses();
 				}
 				ZDOMan.instance.DestroyZDO(zdo);
 				count++;

@@ -363,10 +363,15 @@ internal static class MobUtils
         var zdo = nview.GetZDO();
         // A boss that was counted in the activeBosses global key lowers it by one, never below 0,
         // so the count stays in step after removal.
-        if (character && character.IsBoss() && zdo.GetBool(ZDOVars.s_bossCount, false) && ZoneSystem.instance &&
-            ZoneSystem.instance.GetGlobalKey(GlobalKeys.activeBosses, out var count))
-            ZoneSystem.instance.SetGlobalKey(GlobalKeys.activeBosses, Mathf.Max(0f, count - 1f));
+        if (character && character.IsBoss() && zdo.GetBool(ZDOVars.s_bossCount, false))
+            LowerActiveBosses();
         nview.Destroy();
+    }
+
+    internal static void LowerActiveBosses()
+    {
+        if (ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(GlobalKeys.activeBosses, out var count))
+            ZoneSystem.instance.SetGlobalKey(GlobalKeys.activeBosses, Mathf.Max(0f, count - 1f));
     }
 
     internal static List<GameObject> GetMobsInRadius(Vector3 center, float radius, bool includeTamed, bool includeBosses)
